@@ -480,7 +480,7 @@ internal sealed partial class MainForm : Form
             // The button label follows the new masking state: masked offers Show, unmasked offers
             // Hide.
             _syncSecretBox.UseSystemPasswordChar = !_syncSecretBox.UseSystemPasswordChar;
-            _syncSecretShowButton.Text = _syncSecretBox.UseSystemPasswordChar ? _strings.SyncShowSecret : _strings.SyncHideSecret;
+            _syncSecretShowButton.Text = _syncSecretBox.UseSystemPasswordChar ? _strings.SyncSecretShow : _strings.SyncSecretHide;
         };
 
         _syncSecretSaveButton.Click += (_, _) =>
@@ -490,8 +490,13 @@ internal sealed partial class MainForm : Form
             UseWaitCursor = true;
             try
             {
-                _identity.SaveBackup();
-                _syncStatusLabel.Text = _strings.SyncSecretSaved;
+                using var dialog = new SaveFileDialog { FileName = "cafeina-recovery.txt", Filter = "Text (*.txt)|*.txt" };
+                if (dialog.ShowDialog(this) != DialogResult.OK)
+                {
+                    return;
+                }
+                _identity.WriteRecoveryFile(dialog.FileName, string.Format(_strings.SyncRecoveryFileBody, _identity.ParticipantId, _identity.DeletionSecret));
+                _syncStatusLabel.Text = _strings.SyncRecoverySaved;
             }
             catch
             {

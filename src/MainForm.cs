@@ -283,7 +283,7 @@ internal sealed partial class MainForm : Form
 
         _appsTab.Controls.Add(col);
 
-        _appsGoPrivacyButton.Click += (_, _) => _tabs.SelectedTab = _privacyTab;
+        _appsGoPrivacyButton.Click += (_, _) => _tabControl.SelectedTab = _privacyTab;
         _appsResetButton.Click += (_, _) =>
         {
             if (MessageBox.Show(_strings.AppsResetConfirm, _strings.AppsResetButton,
