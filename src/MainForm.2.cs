@@ -250,6 +250,7 @@ internal sealed partial class MainForm : Form
     private void BuildMotorTab()
     {
         _motorGrid = BuildMotorGrid();
+        _motorGrid.Dock = DockStyle.Fill;
         _motorStatusLabel = StatusLabel();
         _motorPeriodCombo = FilterCombo(150);
         // Speed axis labels show up to one decimal place; acceleration labels are whole numbers.

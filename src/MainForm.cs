@@ -224,11 +224,10 @@ internal sealed partial class MainForm : Form
         FlowLayoutPanel col = new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(2, 0, 2, 12) };
         Color ink = Color.FromArgb(48, 41, 37);
         Color muted = Color.FromArgb(116, 106, 99);
-        // Height 1 with AutoSize off means these labels only become visible once something else
-        // sizes them after their text is set.
+        // AutoSize with a maximum width lets these labels wrap and grow to fit their text.
         Label Note(Color colour) => new()
         {
-            AutoSize = false,
+            AutoSize = true,
             MaximumSize = new Size(620, 0),
             Width = 620,
             Height = 1,
