@@ -346,6 +346,9 @@ internal sealed class SyncClient
                     SELECT q.app_key, q.captured_utc, q.title FROM title_queue q JOIN apps a ON a.app_key = q.app_key
                     WHERE q.approved = 1 AND a.share_title = 1
                         AND q.app_key IN (SELECT app_key FROM app_windows WHERE session_id = $id)
+                        AND EXISTS (SELECT 1 FROM sessions s WHERE s.id = $id
+                            AND julianday(q.captured_utc) >= julianday(s.started_utc)
+                            AND (s.ended_utc IS NULL OR julianday(q.captured_utc) <= julianday(s.ended_utc)))
                     ORDER BY q.id
                     """, id, r => new TitleRow(Str(r, 0), Str(r, 1), Str(r, 2)))));
         }
