@@ -124,8 +124,7 @@ internal sealed partial class MainForm
     private void ExportSyncData()
     {
         _syncStatusLabel.Text = _strings.ExportRunning;
-        string parent = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-        var result = NewSyncClient().Export(string.IsNullOrEmpty(parent) ? Path.GetTempPath() : parent);
+        var result = NewSyncClient().Export(Path.Combine(Path.GetDirectoryName(ProfileStore.DefaultPath())!, "exports"));
         if (result.Error is not null)
         {
             _syncStatusLabel.Text = string.Format(_strings.ExportFailed, result.Error);
@@ -214,7 +213,7 @@ internal sealed partial class MainForm
             _historyStatusLabel.Text = _strings.HistoryNothing;
             return;
         }
-        if (MessageBox.Show(string.Format(_strings.HistoryConfirm, prunable), _strings.HistoryTitle,
+        if (MessageBox.Show(string.Format(_strings.HistoryConfirm, prunable, days), _strings.HistoryTitle,
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
         {
             return;
