@@ -61,7 +61,8 @@ internal static class TaskDialog
                 : FormStartPosition.CenterScreen
         };
         var heading = new Label { Text = page.Heading, AutoSize = true, MaximumSize = new Size(490, 0), Font = new Font("Segoe UI Semibold", 11f), Location = new Point(15, 15) };
-        var body = new Label { Text = page.Text, AutoSize = true, MaximumSize = new Size(490, 0), Font = new Font("Segoe UI", 9f) };
+        var body = new Label { Text = page.Text, Font = new Font("Segoe UI", 9f) };
+        body.Size = TextRenderer.MeasureText(page.Text, body.Font, new Size(490, int.MaxValue), TextFormatFlags.WordBreak) + new Size(0, 6);
         var buttons = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Width = 490 };
         form.Controls.AddRange(new Control[] { heading, body, buttons });
         foreach (var pageButton in page.Buttons.AsEnumerable().Reverse())
