@@ -236,7 +236,7 @@ internal sealed partial class MainForm : Form
         Controls.Add(BuildHeader());
         ResumeLayout();
 
-        LoadControlsFromSettings();
+        LoadControlsFromSettings(settings);
         ApplyTexts(_strings);
         StartBackgroundWork();
     }
@@ -315,25 +315,15 @@ internal sealed partial class MainForm : Form
         _lockDescLabel = SyncNote(muted);
         _lockTestButton = SyncMiniButton();
 
-        var col = new FlowLayoutPanel
-        {
-            Dock = DockStyle.Fill,
-            FlowDirection = FlowDirection.TopDown,
-            WrapContents = false,
-            AutoScroll = true,
-            BackColor = Color.Transparent,
-            Padding = new Padding(6, 4, 6, 6)
-        };
-        void Push(Control c, int topGap) { c.Margin = new Padding(0, topGap, 0, 0); col.Controls.Add(c); }
-        Push(_profileCheck, 2);
-        Push(_profileDescLabel, 4);
-        Push(_driftWarningCheck, 24);
-        Push(_driftDescLabel, 4);
-        Push(HRow([_driftSigmaInput, new Label { Text = "σ", AutoSize = true, Margin = new Padding(0, 5, 0, 0) }, _driftBaselineLabel]), 6);
-        Push(_lockOnDivergenceCheck, 24);
-        Push(_lockDescLabel, 4);
-        Push(_lockTestButton, 8);
-        _trackerTab.Controls.Add(col);
+        _trackerTab.Controls.Add(TabColumn(
+            (_profileCheck, 2),
+            (_profileDescLabel, 4),
+            (_driftWarningCheck, 24),
+            (_driftDescLabel, 4),
+            (HRow([_driftSigmaInput, new Label { Text = "σ", AutoSize = true, Margin = new Padding(0, 5, 0, 0) }, _driftBaselineLabel]), 6),
+            (_lockOnDivergenceCheck, 24),
+            (_lockDescLabel, 4),
+            (_lockTestButton, 8)));
 
         _profileCheck.CheckedChanged += (_, _) =>
         {
@@ -424,42 +414,32 @@ internal sealed partial class MainForm : Form
         _privacyGoSyncButton = SyncMiniButton();
         _privacyGoSyncButton.Width = 200;
 
-        var col = new FlowLayoutPanel
-        {
-            Dock = DockStyle.Fill,
-            FlowDirection = FlowDirection.TopDown,
-            WrapContents = false,
-            AutoScroll = true,
-            BackColor = Color.Transparent,
-            Padding = new Padding(6, 4, 6, 6)
-        };
-        void Push(Control c, int topGap) { c.Margin = new Padding(0, topGap, 0, 0); col.Controls.Add(c); }
-        Push(_privacyIntroLabel, 2);
-        Push(_privacyCollectTitle, 18);
-        Push(_privacyCollectState, 4);
-        Push(_privacyGoTrackerButton, 6);
-        Push(_privacyAppsTitleLabel, 22);
-        Push(_privacyAppsDescLabel, 4);
-        Push(_privacyAppsToggle, 8);
-        Push(_privacyAppsGrid, 6);
-        Push(_privacyAppsEmptyLabel, 4);
-        Push(_queueTitleLabel, 22);
-        Push(_queueDescLabel, 4);
-        Push(_queueGrid, 8);
-        Push(_queueStatusLabel, 4);
-        Push(HRow([_queueApproveButton, _queueDeleteButton, _queueDeleteAllButton, _queueKeepLabel, _queueKeepCombo]), 6);
-        Push(_privacySendTitle, 22);
-        Push(_privacySendDesc, 4);
-        Push(_privacyGoSyncButton, 6);
-        Push(_historyTitleLabel, 22);
-        Push(_historyDescLabel, 4);
-        Push(HRow([_historyKeepCombo, _historyFreeButton]), 6);
-        Push(_historyStatusLabel, 4);
-        Push(_syncDangerCaption, 22);
-        Push(_syncSecretCaption, 4);
-        Push(_privacySecretRow, 6);
-        Push(_privacyDangerRow, 10);
-        _privacyTab.Controls.Add(col);
+        _privacyTab.Controls.Add(TabColumn(
+            (_privacyIntroLabel, 2),
+            (_privacyCollectTitle, 18),
+            (_privacyCollectState, 4),
+            (_privacyGoTrackerButton, 6),
+            (_privacyAppsTitleLabel, 22),
+            (_privacyAppsDescLabel, 4),
+            (_privacyAppsToggle, 8),
+            (_privacyAppsGrid, 6),
+            (_privacyAppsEmptyLabel, 4),
+            (_queueTitleLabel, 22),
+            (_queueDescLabel, 4),
+            (_queueGrid, 8),
+            (_queueStatusLabel, 4),
+            (HRow([_queueApproveButton, _queueDeleteButton, _queueDeleteAllButton, _queueKeepLabel, _queueKeepCombo]), 6),
+            (_privacySendTitle, 22),
+            (_privacySendDesc, 4),
+            (_privacyGoSyncButton, 6),
+            (_historyTitleLabel, 22),
+            (_historyDescLabel, 4),
+            (HRow([_historyKeepCombo, _historyFreeButton]), 6),
+            (_historyStatusLabel, 4),
+            (_syncDangerCaption, 22),
+            (_syncSecretCaption, 4),
+            (_privacySecretRow, 6),
+            (_privacyDangerRow, 10)));
 
         // The name and title columns are read-only, so a click on one of their cells flips the
         // value here and hands the row on.
@@ -502,9 +482,8 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>Puts the stored choices into the controls without treating them as user changes.</summary>
-    private void LoadControlsFromSettings()
+    private void LoadControlsFromSettings(AppSettings settings)
     {
-        var settings = AppSettings.Load();
         _populatingCombos = true;
         _profileCheck.Checked = _inputProfileEnabled;
         _driftWarningCheck.Checked = settings.DriftWarningEnabled;
@@ -702,6 +681,26 @@ internal sealed partial class MainForm : Form
         },
         Dock = DockStyle.None
     };
+
+    /// <summary>A scrolling top-to-bottom column; each control gets only its gap above.</summary>
+    private static FlowLayoutPanel TabColumn(params (Control Control, int TopGap)[] items)
+    {
+        var col = new FlowLayoutPanel
+        {
+            Dock = DockStyle.Fill,
+            FlowDirection = FlowDirection.TopDown,
+            WrapContents = false,
+            AutoScroll = true,
+            BackColor = Color.Transparent,
+            Padding = new Padding(6, 4, 6, 6)
+        };
+        foreach (var (control, topGap) in items)
+        {
+            control.Margin = new Padding(0, topGap, 0, 0);
+            col.Controls.Add(control);
+        }
+        return col;
+    }
 
     private static FlowLayoutPanel HRow(Control[] controls)
     {

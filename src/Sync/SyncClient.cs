@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
+using Cafeina.InputProfile;
 using Microsoft.Data.Sqlite;
 
 namespace Cafeina.Sync;
@@ -38,9 +39,6 @@ internal sealed class SyncClient
     private readonly string _displayLabel;
     private readonly ConsentInfo _consent;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
-
-    /// <summary>The native SQLite provider is registered once, before any connection opens.</summary>
-    static SyncClient() => SQLitePCL.Batteries_V2.Init();
 
     public SyncClient(string dbPath, string serverUrl, string apiKey, ResearchIdentity identity, string displayLabel,
         ConsentInfo consent)
@@ -389,22 +387,8 @@ internal sealed class SyncClient
     private static string Cutoff(int keepDays) =>
         DateTime.UtcNow.AddDays(-keepDays).ToString("o", CultureInfo.InvariantCulture);
 
-    /// <summary>An open, unpooled read-write connection on an existing file.</summary>
-    private static SqliteConnection Open(string path)
-    {
-        var builder = new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadWrite, Pooling = false };
-        var connection = new SqliteConnection(builder.ToString());
-        try
-        {
-            connection.Open();
-        }
-        catch
-        {
-            connection.Dispose();
-            throw;
-        }
-        return connection;
-    }
+    /// <summary>A read-write connection on an existing profile file.</summary>
+    private static SqliteConnection Open(string path) => ProfileStore.Open(path, SqliteOpenMode.ReadWrite);
 
     private static SqliteCommand Command(SqliteConnection db, string sql, (string Name, object Value)[] parameters)
     {
