@@ -4,7 +4,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+// One collection, run on xunit's one worker thread (xunit.runner.json: aggressive, one thread). Mono's
+// WindowsFormsSynchronizationContext posts every await continuation to the thread that made the first
+// control; on any other thread they would wait for a message loop that nobody pumps.
+[assembly: CollectionBehavior(CollectionBehavior.CollectionPerAssembly)]
 
 namespace Cafeina.Tests;
 
