@@ -98,6 +98,10 @@ internal sealed partial class MainForm
         {
             _syncStatusLabel.Text = _strings.SyncNotConfigured;
         }
+        else
+        {
+            _syncStatusLabel.Text = "";
+        }
         UpdateSyncWarning();
     }
 

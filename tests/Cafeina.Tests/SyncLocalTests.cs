@@ -85,6 +85,10 @@ public class SyncLocalTests
         box.Text = ResearchServer.Key;
         Assert.Equal(ResearchServer.Key, Field<string>(form, "_syncApiKey"));
         Assert.True(Field<Button>(form, "_syncButton").Enabled);
+        Field<CheckBox>(form, "_syncConsentShare").Checked = false;
+        box.Text = "short";
+        box.Text = ResearchServer.Key;
+        Assert.Equal("", status.Text);
         using var again = NewForm(clean: false);
         Assert.Equal(ResearchServer.Key, Field<TextBox>(again, "_syncKeyBox").Text);
     }
