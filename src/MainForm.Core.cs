@@ -478,7 +478,14 @@ internal sealed partial class MainForm : Form
         _privacyGoTrackerButton.Click += (_, _) => _tabControl.SelectedTab = _trackerTab;
         _privacyGoSyncButton.Click += (_, _) => _tabControl.SelectedTab = _syncTab;
         _privacyTab.Enter += (_, _) => RefreshPrivacyTab();
-        _appsTab.Enter += (_, _) => RefreshAppsTab();
+        // Not on Enter: focus comes back to the tab while the grid moves its current cell out of an edit.
+        _tabControl.SelectedIndexChanged += (_, _) =>
+        {
+            if (_tabControl.SelectedTab == _appsTab)
+            {
+                RefreshAppsTab();
+            }
+        };
     }
 
     /// <summary>Puts the stored choices into the controls without treating them as user changes.</summary>

@@ -315,8 +315,9 @@ internal sealed partial class MainForm : Form
             // from the user rather than a grid rebuild.
             if (e.RowIndex < 0 || e.ColumnIndex != 1 || _populatingCombos)
                 return;
+            // The save rebuilds the grid, so it waits until the grid has finished moving its current cell.
             if (_appsGrid.Rows[e.RowIndex].Cells[1].Value is string picked)
-                SetSelectedAppCategory(picked, e.RowIndex);
+                BeginInvoke(new Action(() => SetSelectedAppCategory(picked, e.RowIndex)));
         };
         // Errors from combo values are suppressed so the grid does not throw.
         _appsGrid.DataError += (_, e) => e.ThrowException = false;

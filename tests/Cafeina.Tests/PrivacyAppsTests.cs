@@ -102,7 +102,12 @@ public class PrivacyAppsTests
         using var form = SeededForm("_appsTab");
         var grid = Field<DataGridView>(form, "_appsGrid");
         var row = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Tag == Excel);
-        row.Cells[1].Value = "game";
+        // Pick the item in the open list, then go on to the next row with the Down key.
+        grid.CurrentCell = row.Cells[1];
+        grid.BeginEdit(true);
+        ((ComboBox)grid.EditingControl).SelectedItem = "game";
+        Call(grid, "ProcessDownKey", Keys.Down);
+        Application.DoEvents();
         Assert.Equal("game", App(Excel).CategoryOverride);
         row = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Tag == Excel);
         Assert.Equal(Localization.EnUs.AppsSourceYou, row.Cells[2].Value);
