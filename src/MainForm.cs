@@ -409,7 +409,7 @@ internal sealed partial class MainForm : Form
             {
                 if (row.Tag as string == previous)
                 {
-                    row.Selected = true;
+                    _appsGrid.CurrentCell = row.Cells[0];
                     break;
                 }
             }

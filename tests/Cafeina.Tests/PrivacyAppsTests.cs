@@ -111,6 +111,8 @@ public class PrivacyAppsTests
         Assert.Equal("game", App(Excel).CategoryOverride);
         row = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Tag == Excel);
         Assert.Equal(Localization.EnUs.AppsSourceYou, row.Cells[2].Value);
+        // The rebuild keeps the row the Down key moved to as the current row.
+        Assert.Same(grid.Rows[row.Index + 1], grid.CurrentRow);
 
         AnswerNextDialog(d => Click(d, "OK"));
         Field<Button>(form, "_appsResetButton").PerformClick();
