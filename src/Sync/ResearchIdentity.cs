@@ -50,7 +50,7 @@ internal sealed class ResearchIdentity
                         DeletionSecret = stored.DeletionSecret,
                         // Identities stored without a salt get one minted here rather than
                         // a new ID, so an upgrade keeps the participant's rows.
-                        AppSalt = stored.AppSalt.Length == 64 ? stored.AppSalt : RandomHex(32),
+                        AppSalt = stored.AppSalt?.Length == 64 ? stored.AppSalt : RandomHex(32),
                     };
                     // The file is rewritten only when a salt was minted, so an ordinary load never
                     // touches the disk.
@@ -59,7 +59,9 @@ internal sealed class ResearchIdentity
                 }
             }
         }
-        catch { /* unreadable identity is replaced below */ }
+        // A file that exists but cannot be read now, e.g. locked by another process, is not replaced:
+        // the error goes to the caller and the stored identity stays.
+        catch (Exception e) when (e is not IOException) { /* an unparsable identity is replaced below */ }
 
         // A fresh identity is 16 random bytes of id, 32 of secret and 32 of salt, giving 32, 64
         // and 64 lowercase hex characters.

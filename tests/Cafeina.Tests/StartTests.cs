@@ -60,6 +60,17 @@ public class FirstCommitRuleTests
 
         File.WriteAllText(file, $"Participant id: {original.ParticipantId.ToUpperInvariant()}\nDeletion code: {original.DeletionSecret}\n");
         Assert.Null(ResearchIdentity.RestoreFrom(file, Path.Combine(folder, "third.json")));
+
+        // A stored identity without a salt keeps its id and code; one that cannot be read now stays on disk.
+        string stored = $"{{\"ParticipantId\":\"{original.ParticipantId}\",\"DeletionSecret\":\"{original.DeletionSecret}\",\"AppSalt\":null}}";
+        File.WriteAllText(identityPath, stored);
+        Assert.Equal(original.ParticipantId, ResearchIdentity.LoadOrCreate(identityPath).ParticipantId);
+        File.WriteAllText(identityPath, stored);
+        using (new FileStream(identityPath, FileMode.Open, FileAccess.Read, FileShare.Write))
+        {
+            Assert.Throws<IOException>(() => ResearchIdentity.LoadOrCreate(identityPath));
+        }
+        Assert.Equal(stored, File.ReadAllText(identityPath));
     }
 
     [Fact]
