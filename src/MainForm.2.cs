@@ -642,7 +642,7 @@ internal sealed partial class MainForm : Form
         // Measure with word wrap at the fixed width so long consent texts grow the box downward
         // instead of being clipped.
         var size = TextRenderer.MeasureText(check.Text, check.Font, new Size(textWidth, int.MaxValue), TextFormatFlags.WordBreak);
-        check.Height = Math.Max(LockGraceSeconds, size.Height + 6);
+        check.Height = Math.Max(22, size.Height + 6);
     }
 
     private static RoundedButton SyncMiniButton() => new()

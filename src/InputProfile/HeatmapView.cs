@@ -186,9 +186,10 @@ namespace Cafeina.InputProfile
                 float width = (float)(1.0 + (strength * 6.0));
                 int alpha = (int)(70 + (strength * 150));
 
+                using var cap = new AdjustableArrowCap(3.5f, 4.5f);
                 using var pen = new Pen(Color.FromArgb(alpha, 235, 190, 150), width)
                 {
-                    CustomEndCap = new AdjustableArrowCap(3.5f, 4.5f),
+                    CustomEndCap = cap,
                     StartCap = LineCap.Round,
                 };
                 g.DrawLine(pen, from, to);

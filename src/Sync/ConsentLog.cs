@@ -56,7 +56,10 @@ internal static class ConsentLog
             {
                 // Blank lines, such as a trailing one, are skipped before deserializing.
                 if (line.Length == 0) continue;
-                StoredConsent? stored = JsonSerializer.Deserialize<StoredConsent>(line);
+                // A malformed line, such as one cut short by an interrupted append, is skipped alone.
+                StoredConsent? stored;
+                try { stored = JsonSerializer.Deserialize<StoredConsent>(line); }
+                catch (JsonException) { continue; }
                 // A null participant matches only records stored with a null participant.
                 if (stored != null && stored.ParticipantId == participantId)
                 {
