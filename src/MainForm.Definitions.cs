@@ -1,9 +1,3 @@
-using System.Diagnostics;
-using Cafeina.InputProfile;
-using Cafeina.Services;
-using Cafeina.Sync;
-using Microsoft.Win32;
-
 namespace Cafeina;
 
 internal sealed partial class MainForm

@@ -1,6 +1,5 @@
 using Cafeina.Controls;
 using Cafeina.InputProfile;
-using Cafeina.Services;
 using Cafeina.Sync;
 
 namespace Cafeina;

@@ -1,6 +1,3 @@
-using Cafeina.Controls;
-using Cafeina.Native;
-using Cafeina.State;
 using Cafeina.Services;
 
 namespace Cafeina;

@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.Security.Cryptography;
-using Microsoft.Data.Sqlite;
-
 namespace Cafeina.InputProfile;
 
 /// <summary>
