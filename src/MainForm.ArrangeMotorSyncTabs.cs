@@ -60,7 +60,7 @@ internal sealed partial class MainForm : Form
             ForeColor = muted
         };
 
-        var env = HRow([_arrangeAppCombo, _arrangeRefreshButton, _arrangeLeftRadio, _arrangeRightRadio, _arrangeAddButton]);
+        var ruleRow = HRow([_arrangeAppCombo, _arrangeRefreshButton, _arrangeLeftRadio, _arrangeRightRadio, _arrangeAddButton]);
         var actions = HRow([_arrangeNowButton, _arrangeMaximizeButton]);
 
         var col = new FlowLayoutPanel
@@ -78,7 +78,7 @@ internal sealed partial class MainForm : Form
         Push(_arrangeTitleLabel, 2);
         Push(_arrangeDescLabel, 4);
         Push(_arrangeAppCaption, 18);
-        Push(env, 4);
+        Push(ruleRow, 4);
         Push(_arrangeList, 14);
         Push(_arrangeRemoveButton, 6);
         Push(actions, 22);
@@ -257,7 +257,7 @@ internal sealed partial class MainForm : Form
         _speedHistogram = new InputProfile.MotorHistogramView { Dock = DockStyle.Fill, AxisFormat = "0.#" };
         _accelHistogram = new InputProfile.MotorHistogramView { Dock = DockStyle.Fill, AxisFormat = "0" };
 
-        var viewStack = new TableLayoutPanel
+        var histograms = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,
             ColumnCount = 2,
@@ -267,12 +267,12 @@ internal sealed partial class MainForm : Form
         };
         // Speed and acceleration histograms split the width equally, with a 5 px inner margin on
         // each side of the split.
-        viewStack.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-        viewStack.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+        histograms.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+        histograms.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
         _speedHistogram.Margin = new Padding(0, 0, 5, 0);
         _accelHistogram.Margin = new Padding(5, 0, 0, 0);
-        viewStack.Controls.Add(_speedHistogram, 0, 0);
-        viewStack.Controls.Add(_accelHistogram, 1, 0);
+        histograms.Controls.Add(_speedHistogram, 0, 0);
+        histograms.Controls.Add(_accelHistogram, 1, 0);
 
         _motorParamsLabel = new Label
         {
@@ -297,7 +297,7 @@ internal sealed partial class MainForm : Form
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 150));
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 22));
         layout.Controls.Add(_motorGrid, 0, 0);
-        layout.Controls.Add(viewStack, 0, 1);
+        layout.Controls.Add(histograms, 0, 1);
         layout.Controls.Add(_motorParamsLabel, 0, 2);
 
         _motorTab.Controls.Add(BuildProfileLayout(_motorStatusLabel, layout, [_motorPeriodCombo]));

@@ -14,7 +14,7 @@ namespace Cafeina.InputProfile
     /// </summary>
     internal sealed class HeatmapView : Control
     {
-        private static readonly (double At, Color Colour)[] Stops =
+        private static readonly (double At, Color Colour)[] DwellStops =
         {
             (0.00, Color.FromArgb(0, 40, 90, 120)),
             (0.25, Color.FromArgb(150, 60, 160, 175)),
@@ -32,8 +32,8 @@ namespace Cafeina.InputProfile
             (1.00, Color.FromArgb(245, 240, 255, 240)),
         };
 
-        private Bitmap? _bitmap;       // dwell
-        private Bitmap? _clickBitmap;  // click
+        private Bitmap? _dwellBitmap;
+        private Bitmap? _clickBitmap;
         private double _maxEdge;
         private bool _hasData;
         private Image? _background;
@@ -75,8 +75,8 @@ namespace Cafeina.InputProfile
         {
             // Old bitmaps are disposed before being replaced, so repeated updates don't leak GDI
             // handles.
-            _bitmap?.Dispose();
-            _bitmap = BuildBitmap(heatmap);
+            _dwellBitmap?.Dispose();
+            _dwellBitmap = BuildDwellBitmap(heatmap);
             _clickBitmap?.Dispose();
             _clickBitmap = BuildClickBitmap(heatmap);
             // Arrows alone count as data, so the empty message is suppressed even when both grids
@@ -107,13 +107,13 @@ namespace Cafeina.InputProfile
 
             DrawBackground(g, area);
 
-            if (_bitmap != null)
+            if (_dwellBitmap != null)
             {
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 // Half-pixel offset keeps the upscaled 192×108 grid aligned to the area instead of
                 // shifting half a cell.
                 g.PixelOffsetMode = PixelOffsetMode.Half;
-                g.DrawImage(_bitmap, area);
+                g.DrawImage(_dwellBitmap, area);
             }
 
             if (_clickBitmap != null)
@@ -211,8 +211,8 @@ namespace Cafeina.InputProfile
 
         // ── bitmap ───────────────────────────────────────────────────────────────────────────────
 
-        private static Bitmap BuildBitmap(CursorHeatmap heatmap) =>
-            BuildGridBitmap(heatmap.Dwell, heatmap.MaxDwell, Stops);
+        private static Bitmap BuildDwellBitmap(CursorHeatmap heatmap) =>
+            BuildGridBitmap(heatmap.Dwell, heatmap.MaxDwell, DwellStops);
 
         private static Bitmap BuildClickBitmap(CursorHeatmap heatmap) =>
             BuildGridBitmap(heatmap.Clicks, heatmap.MaxClick, ClickStops);
@@ -221,8 +221,8 @@ namespace Cafeina.InputProfile
         {
             // Must match the dimensions of the grids passed in, since every cell up to 192×108 is
             // read.
-            const int w = 192;
-            const int h = 108;
+            const int w = CursorHeatmap.Width;
+            const int h = CursorHeatmap.Height;
             var bitmap = new Bitmap(w, h);
 
             for (var x = 0; x < w; x++)
@@ -298,7 +298,7 @@ namespace Cafeina.InputProfile
         {
             if (disposing)
             {
-                _bitmap?.Dispose();
+                _dwellBitmap?.Dispose();
                 _clickBitmap?.Dispose();
                 _background?.Dispose();
             }

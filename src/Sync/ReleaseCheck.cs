@@ -37,10 +37,10 @@ internal static class ReleaseCheck
             if (info is null || !Version.TryParse(info.Version, out Version? remote)) return null;
             // Version.TryParse leaves Build at -1 when the string has only major.minor, so it is
             // clamped to 0; "2.1" becomes 2.1.0 and compares equal to a running 2.1.0.
-            var remoteRedacted = new Version(remote.Major, remote.Minor, Math.Max(0, remote.Build));
+            var remoteVersion = new Version(remote.Major, remote.Minor, Math.Max(0, remote.Build));
             // Only a strictly newer release is returned; an equal or older server version yields
             // null.
-            return remoteRedacted > Current ? info : null;
+            return remoteVersion > Current ? info : null;
         }
         catch
         {
