@@ -16,16 +16,15 @@ internal sealed partial class MainForm : Form
         {
             return false;
         }
-        using var warning = new Controls.LockWarningForm(
+        using var warning = new LockWarningForm(
             _strings.LockWarningTitle,
             reason,
             _strings.LockCountdownFmt,
             _strings.LockCancel,
             _strings.LockNow,
             LockGraceSeconds);
-        var outcome = warning.ShowDialog(this);
         // Any result other than Cancel, including the countdown running out, goes on to lock.
-        if (outcome == DialogResult.Cancel)
+        if (warning.ShowDialog(this) == DialogResult.Cancel)
         {
             return false;
         }
@@ -149,8 +148,7 @@ internal sealed partial class MainForm : Form
                 },
                 DefaultButton = cancel
             };
-            var clicked = TaskDialog.ShowDialog(this, page, TaskDialogStartupLocation.CenterParent);
-            return clicked == agree;
+            return TaskDialog.ShowDialog(this, page, TaskDialogStartupLocation.CenterParent) == agree;
         }
         catch
         {

@@ -509,8 +509,7 @@ internal sealed partial class MainForm : Form
         List<InputProfile.AppRow> rows;
         try
         {
-            InputProfile.ProfileReader reader = new();
-            rows = reader.GetApps();
+            rows = new InputProfile.ProfileReader().GetApps();
         }
         catch
         {
